@@ -85,14 +85,14 @@ public partial class ConsignmentPalletPage : ContentPage
             };
 
             // --- Build pallets ---
-            var pallets = new List<Pallet>();
+            var pallets = new List<Eldadex_Common_Portable.Pallet>();
             for (int i = 0; i < palletCount; i++)
             {
                 // Only the first pallet takes the remainder, so the pallet quantities always add
                 // up to totalQty.
                 int qty = (i == 0) ? baseQty + remainder : baseQty;
 
-                var pallet = new Pallet
+                var pallet = new Eldadex_Common_Portable.Pallet
                 {
                     OriginalQuanity = qty,
                     CurrentQuantity = qty,

@@ -5,7 +5,7 @@ namespace SeldeZo.Pages.Despatch
 {
     public partial class DespatchPalletPage : ContentPage
     {
-        private Pallet? _pallet;
+        private Eldadex_Common_Portable.Pallet? _pallet;
         private int _position = 1;
 
         public DespatchPalletPage()
@@ -66,7 +66,7 @@ namespace SeldeZo.Pages.Despatch
 
             try
             {
-                _pallet = await Task.Run(() => Pallet.Load(number));
+                _pallet = await Task.Run(() => Eldadex_Common_Portable.Pallet.Load(number));
 
                 // An empty ID is treated the same as null, as a pallet that was not found.
                 if (_pallet is null || _pallet.ID == Guid.Empty)

@@ -1,10 +1,10 @@
-using Consus_Common_Portable;
+using Eldadex_Common_Portable;
 
 namespace SeldeZo.Pages.Pallet;
 
 public partial class PalletDetailsPage : ContentPage
 {
-    private Consus_Common_Portable.Pallet? _pallet;
+    private Eldadex_Common_Portable.Pallet? _pallet;
 
     public PalletDetailsPage()
     {
@@ -41,7 +41,7 @@ public partial class PalletDetailsPage : ContentPage
 
         try
         {
-            _pallet = await Task.Run(() => Consus_Common_Portable.Pallet.Load(number));
+            _pallet = await Task.Run(() => Eldadex_Common_Portable.Pallet.Load(number));
 
             // A pallet with an empty ID counts as not found, the same as null.
             if (_pallet == null || _pallet.ID == Guid.Empty)
@@ -61,21 +61,21 @@ public partial class PalletDetailsPage : ContentPage
     private async Task LoadDetailsAsync()
     {
         var product = await Task.Run(() => Product.Load(_pallet!.Product));
-        var status = await Task.Run(() => Consus_Common_Portable.Status.Load(_pallet!.Status));
-        var qaStatus = await Task.Run(() => Consus_Common_Portable.Status.Load(_pallet!.QAStatus));
+        var status = await Task.Run(() => Eldadex_Common_Portable.Status.Load(_pallet!.Status));
+        var qaStatus = await Task.Run(() => Eldadex_Common_Portable.Status.Load(_pallet!.QAStatus));
 
-        Consus_Common_Portable.Pallet? parentPallet = null;
+        Eldadex_Common_Portable.Pallet? parentPallet = null;
         string supplierText = string.Empty;
         string locationText = string.Empty;
 
         if (_pallet!.ParentPallet != Guid.Empty)
-            parentPallet = await Task.Run(() => Consus_Common_Portable.Pallet.Load(_pallet.ParentPallet));
+            parentPallet = await Task.Run(() => Eldadex_Common_Portable.Pallet.Load(_pallet.ParentPallet));
 
         // A consignment supplier takes precedence over a production order. With neither, the
         // source shows blank.
         if (_pallet.ConsignmentHeader != Guid.Empty)
         {
-            var consignment = await Task.Run(() => Consignment.Load(_pallet.ConsignmentHeader));
+            var consignment = await Task.Run(() => Eldadex_Common_Portable.Consignment.Load(_pallet.ConsignmentHeader));
             var supplier = await Task.Run(() => Supplier.Load(consignment.Supplier));
             supplierText = supplier.Name;
         }
@@ -86,7 +86,7 @@ public partial class PalletDetailsPage : ContentPage
         }
 
         var offStockStatus = await Task.Run(() =>
-            Consus_Common_Portable.Status.Load("OFFSTOCK", "Pallet").ID);
+            Eldadex_Common_Portable.Status.Load("OFFSTOCK", "Pallet").ID);
 
         // Off-stock is checked first, so an off-stock pallet shows no location even if it still
         // has a cold store or line set. Cold store then outranks production line. If none apply,
@@ -155,7 +155,7 @@ public partial class PalletDetailsPage : ContentPage
         try
         {
             _pallet = await Task.Run(() =>
-                Consus_Common_Portable.Pallet.Load(_pallet.ParentPallet));
+                Eldadex_Common_Portable.Pallet.Load(_pallet.ParentPallet));
             await LoadDetailsAsync();
         }
         catch (Exception ex) { 

@@ -85,7 +85,7 @@ public partial class PalletMovePage : ContentPage
 		// stays blank.
 		if (_pallet!.ConsignmentHeader != Guid.Empty)
 		{
-			var consignment = await Task.Run(() => Consignment.Load(_pallet.ConsignmentHeader));
+			var consignment = await Task.Run(() => Eldadex_Common_Portable.Consignment.Load(_pallet.ConsignmentHeader));
 			var supplier = await Task.Run(() => Supplier.Load(consignment.Supplier));
 			supplierText = supplier.Name;
 		}
