@@ -46,6 +46,11 @@ namespace SeldeZo.Pages
             await Shell.Current.GoToAsync("PalletSplitPage");
         }
 
+        private async void btnPalletBookIn_Clicked(object sender, EventArgs e)
+        {
+            await Shell.Current.GoToAsync("PalletBookInPage");
+        }
+
         private async void btnBookIn_Clicked(
             object sender,
             EventArgs e)
