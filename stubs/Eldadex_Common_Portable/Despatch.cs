@@ -86,7 +86,7 @@ public class Despatch_Pallet : Record
 
     /// <summary>That pallet's link, else an empty one.</summary>
     public static Despatch_Pallet Load(Eldadex_Common_Portable.Pallet pallet) =>
-        Store.Read(d => d.DespatchPallets.FirstOrDefault(x => x.Pallet == pallet.ID)) ?? new Despatch_Pallet();
+        Store.Find(d => d.DespatchPallets, x => x.Pallet == pallet.ID);
 
     public void Save(User user) => Store.Save(d => d.DespatchPallets, this);
 

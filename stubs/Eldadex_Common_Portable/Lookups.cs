@@ -22,8 +22,7 @@ public class Status : Record
 
     /// <summary>Code and type compare without regard to case.</summary>
     public static Status Load(string code, string type) =>
-        Store.Read(d => d.Statuses.FirstOrDefault(s => Store.Same(s.Code, code) && Store.Same(s.Type, type)))
-        ?? new Status();
+        Store.Find(d => d.Statuses, s => Store.Same(s.Code, code) && Store.Same(s.Type, type));
 }
 
 public class Product : Record
@@ -50,16 +49,15 @@ public class Production_Order : Record
     public static Production_Order Load(Guid id) => Store.Find(d => d.ProductionOrders, id);
 }
 
-public class ColdStore : Record
+/// <summary>A place a pallet can be moved to: a cold store or a production line.</summary>
+public abstract class Location : Record
 {
     public string Name { get; set; } = string.Empty;
     public bool Active { get; set; } = true;
 
-    public static ColdStore Load(Guid id) => Store.Find(d => d.ColdStores, id);
-
-    public static List<ListItem> List(bool activeOnly) =>
-        Store.Read(d => d.ColdStores.Where(c => c.Active || !activeOnly)
-            .Select(c => new ListItem { ID = c.ID, Name = c.Name }).ToList());
+    private protected static List<ListItem> List<T>(Func<Data, List<T>> table, bool activeOnly) where T : Location =>
+        Store.Read(d => table(d).Where(l => l.Active || !activeOnly)
+            .Select(l => new ListItem { ID = l.ID, Name = l.Name }).ToList());
 
     public class ListItem
     {
@@ -68,22 +66,18 @@ public class ColdStore : Record
     }
 }
 
-public class Production_Line : Record
+public class ColdStore : Location
 {
-    public string Name { get; set; } = string.Empty;
-    public bool Active { get; set; } = true;
+    public static ColdStore Load(Guid id) => Store.Find(d => d.ColdStores, id);
 
+    public static List<ListItem> List(bool activeOnly) => List(d => d.ColdStores, activeOnly);
+}
+
+public class Production_Line : Location
+{
     public static Production_Line Load(Guid id) => Store.Find(d => d.ProductionLines, id);
 
-    public static List<ListItem> List(bool activeOnly) =>
-        Store.Read(d => d.ProductionLines.Where(l => l.Active || !activeOnly)
-            .Select(l => new ListItem { ID = l.ID, Name = l.Name }).ToList());
-
-    public class ListItem
-    {
-        public Guid ID { get; set; }
-        public string Name { get; set; } = string.Empty;
-    }
+    public static List<ListItem> List(bool activeOnly) => List(d => d.ProductionLines, activeOnly);
 }
 
 public class TrayType : Record

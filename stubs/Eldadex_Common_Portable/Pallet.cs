@@ -36,7 +36,7 @@ public class Pallet : Record
     public static Pallet Load(Guid id) => Store.Find(d => d.Pallets, id);
 
     public static Pallet Load(int number) =>
-        Store.Read(d => d.Pallets.FirstOrDefault(p => p.Number == number)) ?? new Pallet();
+        Store.Find(d => d.Pallets, p => p.Number == number);
 
     /// <summary>Stores the pallet; a new pallet gets the next free Number.</summary>
     public Pallet Save(User user)
@@ -101,6 +101,5 @@ public class Pallet_Temperature_Alert : Record
 
     /// <summary>That pallet's alert record, else an empty one.</summary>
     public static Pallet_Temperature_Alert Load(Pallet pallet) =>
-        Store.Read(d => d.PalletTemperatureAlerts.FirstOrDefault(a => a.Pallet == pallet.ID))
-        ?? new Pallet_Temperature_Alert();
+        Store.Find(d => d.PalletTemperatureAlerts, a => a.Pallet == pallet.ID);
 }

@@ -65,7 +65,11 @@ internal static class Store
 
     /// <summary>The record with that ID, else a new one whose ID is Guid.Empty.</summary>
     internal static T Find<T>(Func<Data, List<T>> table, Guid id) where T : Record, new() =>
-        Read(d => table(d).FirstOrDefault(r => r.ID == id)) ?? new T();
+        Find(table, r => r.ID == id);
+
+    /// <summary>The first record that matches, else a new one whose ID is Guid.Empty.</summary>
+    internal static T Find<T>(Func<Data, List<T>> table, Func<T, bool> match) where T : Record, new() =>
+        Read(d => table(d).FirstOrDefault(match)) ?? new T();
 
     /// <summary>Adds the record, with a new ID if it has none, or replaces the stored one.</summary>
     internal static void Save<T>(Func<Data, List<T>> table, T record) where T : Record
