@@ -22,10 +22,11 @@ internal static class TestApp
 
     public static DateTime Today => DateTime.Today;
 
+    private static readonly JsonArray Statuses = JsonNode.Parse(File.ReadAllText("eldadex.json"))!["Statuses"]!.AsArray();
+
     /// <summary>The ID of a status in the starter file.</summary>
     public static Guid StatusId(string type, string code) =>
-        JsonNode.Parse(File.ReadAllText("eldadex.json"))!["Statuses"]!.AsArray()
-            .Where(s => (string)s!["Type"]! == type && (string)s["Code"]! == code)
+        Statuses.Where(s => (string)s!["Type"]! == type && (string)s["Code"]! == code)
             .Select(s => Guid.Parse((string)s!["ID"]!)).Single();
 
     public static JsonNode Node(object value) => JsonSerializer.SerializeToNode(value)!;
