@@ -16,7 +16,7 @@ namespace SeldeZo.Host;
 /// One run of the app. Start shows the first screen; Run takes one command and returns what the
 /// app showed: its alerts, the labels printed, then the screen.
 /// Commands: type NAME=TEXT, enter NAME, press TEXT-or-NAME, check NAME, pick NAME=N,
-/// date NAME=yyyy-MM-dd, tap N, back, yes, no.
+/// date NAME=yyyy-MM-dd, tap N, back, yes, no; several joined by ';' run at once.
 /// </summary>
 public sealed class Session : IDisposable
 {
@@ -45,17 +45,12 @@ public sealed class Session : IDisposable
         return Screen();
     }
 
+    /// <summary>Commands joined by ';' run in one go, as quick taps that come before the app has settled.</summary>
     public string Run(string command)
     {
-        string[] words = command.Trim().Split(' ', 2);
-        string[] argument = (words.Length > 1 ? words[1] : string.Empty).Split('=', 2);
-        string name = argument[0].Trim(), value = argument.Length > 1 ? argument[1] : string.Empty;
         try
         {
-            if (words[0] is "yes" or "no")
-                Answer(words[0] == "yes");
-            else
-                _ui.Invoke(() => Do(words[0], name, value));
+            _ui.Invoke(() => { foreach (string one in command.Split(';')) Do(one); return 0; });
         }
         catch (Exception ex)
         {
@@ -64,11 +59,15 @@ public sealed class Session : IDisposable
         return Screen();
     }
 
-    private int Do(string verb, string name, string value)
+    private void Do(string command)
     {
+        string[] words = command.Trim().Split(' ', 2);
+        string[] argument = (words.Length > 1 ? words[1] : string.Empty).Split('=', 2);
+        string verb = words[0], name = argument[0].Trim(), value = argument.Length > 1 ? argument[1] : string.Empty;
         var page = Shell.CurrentPage;
         switch (verb)
         {
+            case "yes" or "no": Answer(verb == "yes"); break;
             case "type": Find<Entry>(page, name, e => e.Placeholder).Text = value; break;
             case "enter": Find<Entry>(page, name, e => e.Placeholder).SendCompleted(); break;
             case "press": Find<Button>(page, name, b => b.Text).SendClicked(); break;
@@ -79,7 +78,6 @@ public sealed class Session : IDisposable
             case "back": Back(); break;
             default: throw new ArgumentException($"Unknown command '{verb}'.");
         }
-        return 0;
     }
 
     /// <summary>The phone's back button; async void, as the platform's, so the host waits for it.</summary>
@@ -99,7 +97,7 @@ public sealed class Session : IDisposable
     {
         var question = _question ?? throw new InvalidOperationException("No question is open.");
         _question = null;
-        _ui.Invoke(() => question.TrySetResult(yes));
+        question.TrySetResult(yes);
     }
 
     /// <summary>The phone's alert dialog: a one-button alert is dismissed at once, a two-button one waits for yes or no.</summary>
