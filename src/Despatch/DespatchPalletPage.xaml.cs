@@ -38,10 +38,11 @@ namespace SeldeZo.Pages.Despatch
         }
 
         /// <summary>
-        /// Pressing Go on the keyboard runs the same search as the button.
+        /// Pressing Go on the keyboard runs the same search as the button, and not while it is disabled.
         /// </summary>
         private void txtPalletNumber_Completed(object? sender, EventArgs e)
         {
+            if (!btnSearch.IsEnabled) return;
             btnSearch_Clicked(sender, e);
         }
 
@@ -122,14 +123,14 @@ namespace SeldeZo.Pages.Despatch
 
                 // Temperature alert check
                 bool hasTemperatureAlert = false;
-                // Any failure while loading the alert counts as no alert, so it never stops the
-                // search.
+                // Any failure while loading the alert counts as an alert, so a supervisor must still
+                // authorise the pallet.
                 try
                 {
                     var alert = await Task.Run(() => Pallet_Temperature_Alert.Load(_pallet));
                     hasTemperatureAlert = alert is not null && alert.ID != Guid.Empty && alert.CurrentlyActive;
                 }
-                catch { }
+                catch { hasTemperatureAlert = true; }
 
                 if (hasTemperatureAlert)
                 {
@@ -208,8 +209,22 @@ namespace SeldeZo.Pages.Despatch
                     if (!move) { SetBusy(false); return; }
 
                     // The old link is deleted before the new one is created, so the pallet ends up
-                    // on this despatch only. Answering No keeps the old link and loads nothing.
-                    await Task.Run(() => existingDespatchPallet.Delete());
+                    // on this despatch only, and its quantity comes off the old line; another despatch
+                    // left short is in progress again. Answering No keeps the old link and loads
+                    // nothing.
+                    await Task.Run(() =>
+                    {
+                        existingDespatchPallet.Delete();
+                        var oldLine = existingDespatchPallet.LineID == line.ID ? line : Despatch_Detail.Load(existingDespatchPallet.LineID);
+                        oldLine.DespatchedQuantity -= _pallet.CurrentQuantity;
+                        oldLine.Save();
+                        if (oldLine.DespatchID != despatch.ID && oldLine.DespatchedQuantity < oldLine.QuantityRequired)
+                        {
+                            var oldDespatch = Eldadex_Common_Portable.Despatch.Load(oldLine.DespatchID);
+                            oldDespatch.Status = Status.Load("PROGRESS", "Despatch").ID;
+                            oldDespatch.Save(AppState.CurrentUser.ID, true);
+                        }
+                    });
                 }
 
                 var offStockStatusId = await Task.Run(() => Status.Load("OFFSTOCK", "Pallet").ID);
@@ -238,12 +253,11 @@ namespace SeldeZo.Pages.Despatch
 
                     // Check if all lines complete — mark despatch ready, otherwise in progress
                     bool allComplete = true;
-                    // Complete means every line's required quantity equals its despatched quantity
-                    // exactly, so a line that is over-despatched also leaves the despatch in
-                    // progress.
+                    // Complete means every line's despatched quantity has reached its required
+                    // quantity, so a line that is over-despatched counts as complete.
                     foreach (var allines in Despatch_Detail.List(despatch.ID))
                     {
-                        if (allines.QuantityRequired != allines.DespatchedQuantity)
+                        if (allines.QuantityRequired > allines.DespatchedQuantity)
                         {
                             allComplete = false;
                             break;
@@ -286,9 +300,9 @@ namespace SeldeZo.Pages.Despatch
         {
             activityIndicator.IsRunning = busy;
             activityIndicator.IsVisible = busy;
-            // Only the search button is disabled, so Load Pallet can still be tapped while a load
-            // is running.
+            // Search and Load Pallet are both disabled, so neither can be tapped again while one runs.
             btnSearch.IsEnabled = !busy;
+            btnLoadPallet.IsEnabled = !busy;
         }
     }
 }
