@@ -20,10 +20,11 @@ public partial class PalletBookInPage : ContentPage
     }
 
     /// <summary>
-    /// The Go key runs the same search as the button.
+    /// The Go key runs the same search as the button, and not while it is disabled.
     /// </summary>
     private void txtPalletNumber_Completed(object sender, EventArgs e)
     {
+        if (!btnSearch.IsEnabled) return;
         btnSearch_Clicked(sender, e);
     }
 
@@ -170,5 +171,6 @@ public partial class PalletBookInPage : ContentPage
         activityIndicator.IsRunning = busy;
         activityIndicator.IsVisible = busy;
         btnSearch.IsEnabled         = !busy;
+        btnBookIn.IsEnabled         = !busy;
     }
 }

@@ -23,7 +23,8 @@ public partial class PalletMovePage : ContentPage
 
 	private void txtPalletNumber_Completed(object? sender, EventArgs e)
 	{
-		// Pressing Go on the keypad runs the same search as the button.
+		// Pressing Go on the keypad runs the same search as the button, and not while it is disabled.
+		if (!btnSearch.IsEnabled) return;
 		btnSearch_Clicked(sender!, e);
 	}
 
@@ -172,12 +173,25 @@ public partial class PalletMovePage : ContentPage
 			string movedName = string.Empty;
 
 			// Despatch removal runs before the move so the pallet is back on stock before it gets
-			// a new location. A despatch pallet that was not found has an empty ID. The new status
+			// a new location. A despatch pallet that was not found has an empty ID. Its quantity comes
+			// off the despatch line, and a despatch left short is in progress again. The new status
 			// is stored only by the Save below, together with the location.
 			Despatch_Pallet despatchPallet = await Task.Run(() => Despatch_Pallet.Load(_pallet));
 			if (despatchPallet.ID != Guid.Empty)
 			{
-				await Task.Run(() => despatchPallet.Delete());
+				await Task.Run(() =>
+				{
+					despatchPallet.Delete();
+					var line = Despatch_Detail.Load(despatchPallet.LineID);
+					line.DespatchedQuantity -= _pallet.CurrentQuantity;
+					line.Save();
+					if (line.DespatchedQuantity < line.QuantityRequired)
+					{
+						var despatch = Eldadex_Common_Portable.Despatch.Load(line.DespatchID);
+						despatch.Status = Status.Load("PROGRESS", "Despatch").ID;
+						despatch.Save(AppState.CurrentUser!.ID, true);
+					}
+				});
 				_pallet.Status = (await Task.Run(() => Status.Load("ONSTOCK", "PALLET").ID));
 				await Task.Run(() => _pallet.Log(AppState.CurrentUser!, "Pallet has been removed from despatch", "Un-Despatched"));
 			}
@@ -241,5 +255,6 @@ public partial class PalletMovePage : ContentPage
 		activityIndicator.IsRunning = busy;
 		activityIndicator.IsVisible = busy;
 		btnSearch.IsEnabled = !busy;
+		btnMovePallet.IsEnabled = !busy;
 	}
 }

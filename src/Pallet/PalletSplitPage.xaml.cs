@@ -21,6 +21,7 @@ public partial class PalletSplitPage : ContentPage
 
     private void txtPalletNumber_Completed(object sender, EventArgs e)
     {
+        if (!btnSearch.IsEnabled) return;
         btnSearch_Clicked(sender, e);
     }
 
@@ -113,8 +114,7 @@ public partial class PalletSplitPage : ContentPage
     }
 
     /// <summary>
-    /// Only _pallet is checked here; the Split button stays enabled while busy, so a second tap
-    /// during a split can start another confirm and split.
+    /// The Split button is disabled while busy, so a second tap during a split starts nothing.
     /// </summary>
     private async void btnSplitPallet_Clicked(object sender, EventArgs e)
     {
@@ -165,5 +165,6 @@ public partial class PalletSplitPage : ContentPage
         activityIndicator.IsRunning = busy;
         activityIndicator.IsVisible = busy;
         btnSearch.IsEnabled = !busy;
+        btnSplitPallet.IsEnabled = !busy;
     }
 }
