@@ -106,6 +106,7 @@ public partial class ConsignmentPalletAllocationPage : ContentPage
             // Saves run off the UI thread; the order is lot, then each pallet, then line, then
             // header. A failure partway leaves earlier records saved, and the pending state is
             // kept for retry.
+            int unprinted = 0;
             await Task.Run(() =>
             {
                 // 1. Save lot first (before pallets)
@@ -118,9 +119,9 @@ public partial class ConsignmentPalletAllocationPage : ContentPage
                     // stored lot.
                     pallet.Lot = lot.ID;
                     var saved = pallet.Save(AppState.CurrentUser);
-                    // A label printing failure is swallowed so one bad print does not stop the
-                    // remaining pallets or the line and header saves.
-                    try { PrinterService.Print(saved); } catch { }
+                    // A label printing failure is counted so one bad print does not stop the
+                    // remaining pallets or the line and header saves, and the user is told.
+                    try { PrinterService.Print(saved); } catch { unprinted++; }
                 }
 
                 // 3. Save the consignment line
@@ -133,7 +134,9 @@ public partial class ConsignmentPalletAllocationPage : ContentPage
             AppState.PendingConsignmentLot = null;
             AppState.PendingPallets = null;
 
-            await DisplayAlert("Saved", $"{pallets.Count} pallet(s) created and labels printed.", "OK");
+            await DisplayAlert("Saved", unprinted == 0
+                ? $"{pallets.Count} pallet(s) created and labels printed."
+                : $"{pallets.Count} pallet(s) created; {unprinted} label(s) could not be printed.", "OK");
             await Shell.Current.GoToAsync("..");
         }
         catch (Exception ex)
@@ -150,5 +153,6 @@ public partial class ConsignmentPalletAllocationPage : ContentPage
     {
         activityIndicator.IsRunning = busy;
         activityIndicator.IsVisible = busy;
+        btnSave.IsEnabled = !busy;
     }
 }

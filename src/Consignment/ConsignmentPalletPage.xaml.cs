@@ -114,6 +114,10 @@ public partial class ConsignmentPalletPage : ContentPage
             }
 
             // --- Update line ---
+            // The line is read again from the store, so a receipt left unsaved on the allocation
+            // page is not added twice and its saved pallets count in TotalOriginalQuantity.
+            line = await Task.Run(() => Consignment_Detail.Load(line.ID));
+            AppState.SelectedConsignmentDetail = line;
             Status newLineStatus = (line.Quantity <= totalQty + line.TotalOriginalQuantity)
                 ? await Task.Run(() => Status.Load("Complete", "Consignment"))
                 : await Task.Run(() => Status.Load("Progress", "Consignment"));
