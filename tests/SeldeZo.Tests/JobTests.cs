@@ -45,6 +45,8 @@ public class JobTests
         using var session = Start(data =>
         {
             data["Pallets"]![0]!["Status"] = offStock.ToString();
+            data["DespatchDetails"]![0]!["DespatchedQuantity"] = 40;
+            data["Despatches"]![0]!["Status"] = StatusId("Despatch", "READY").ToString();
             data["DespatchPallets"] = Node(new[] { new { ID = Guid.NewGuid(), LineID = DespatchLine, Pallet = Pallet1001, Position = 1 } });
         });
 
@@ -56,6 +58,8 @@ public class JobTests
         Assert.Equal(Store2, pallet.ColdStore);
         Assert.Equal(StatusId("Pallet", "ONSTOCK"), pallet.Status);
         Assert.Equal(Guid.Empty, Despatch_Pallet.Load(pallet).ID);
+        Assert.Equal(0, Despatch_Detail.Load(DespatchLine).DespatchedQuantity);
+        Assert.Equal(StatusId("Despatch", "PROGRESS"), Despatch.Load(DespatchId).Status);
         var logs = File.ReadAllText(Environment.GetEnvironmentVariable("ELDADEX_DATA")!);
         Assert.Contains("Pallet has been removed from despatch", logs);
         Assert.Contains("Pallet moved to Cold Store: Cold Store 2", logs);
@@ -68,7 +72,9 @@ public class JobTests
         session.Run("press Split Pallet", "type txtPalletNumber=1001", "press Search", "press +", "press +");
         Assert.Contains("Split 3 units off pallet 1001?", session.Run("press Split Pallet"));
 
-        string screen = session.Run("yes");
+        // A second tap while the split runs starts no other split.
+        string screen = session.Run("yes; press Split Pallet");
+        Assert.DoesNotContain("Confirm Split", screen);
         Assert.Contains("New pallet 1005 created with 3 units.", screen);
         Assert.Contains("PRINTER: Pallet 1005 | 1005 | CT01 Cherry Tomatoes | Qty: 3", screen);
 
@@ -76,22 +82,25 @@ public class JobTests
         Assert.Equal(3, child.CurrentQuantity);
         Assert.Equal(Pallet1001, child.ParentPallet);
         Assert.Equal(37, Pallet.Load(1001).CurrentQuantity);
+        Assert.Equal(Guid.Empty, Pallet.Load(1006).ID);
     }
 
     [Fact]
     public void BookInPallet_PutsANewPalletOnStock_WithItsSource_AndPrintsItsLabel()
     {
         using var session = Start();
+        // Book In tapped twice, then the next pallet scanned with Go, while the first save runs.
         string screen = session.Run("press Book In Pallet", "type txtPalletNumber=1002", "press Search",
-            "type txtActualQty=48", "press Book In");
+            "type txtActualQty=48", "press Book In; press Book In; type txtPalletNumber=1003; enter txtPalletNumber");
         Assert.Contains("Pallet 1002 booked in with 48 units.", screen);
-        Assert.Contains("PRINTER: Pallet 1002", screen);
+        Assert.Equal(1, Count(screen, "ALERT "));
+        Assert.Equal(1, Count(screen, "PRINTER: Pallet 1002"));
 
         var pallet = Pallet.Load(1002);
         Assert.Equal(StatusId("Pallet", "ONSTOCK"), pallet.Status);
         Assert.Equal(48, pallet.CurrentQuantity);
         Assert.NotNull(pallet.BookedInDate);
-        var source = JsonNode.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("ELDADEX_DATA")!))!["PalletSources"]![0]!;
+        var source = Assert.Single(JsonNode.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("ELDADEX_DATA")!))!["PalletSources"]!.AsArray())!;
         Assert.Equal(pallet.ID.ToString(), (string)source["Pallet"]!);
         Assert.Equal(Farm.ToString(), (string)source["Supplier"]!);
     }
@@ -103,9 +112,11 @@ public class JobTests
         Assert.Contains("1. C100 — Green Farms", session.Run("press Book In Pallets"));
         Assert.Contains("1. Cherry Tomatoes", session.Run("tap 1"));
         session.Run("tap 1", "type txtQuantity=100", "type txtPallets=3", "type txtDeliveryNote=DN55");
+        // Left once without saving, then allocated again and Save tapped twice: the receipt counts once.
+        session.Run("press Allocate to Pallets", "back");
         Assert.Contains("Pallet 1 qty: 34", session.Run("press Allocate to Pallets"));
 
-        string screen = session.Run("type Pallet 1 qty=40", "type Pallet 3 qty=27", "press Save");
+        string screen = session.Run("type Pallet 1 qty=40", "type Pallet 3 qty=27", "press Save; press Save");
         Assert.Contains("3 pallet(s) created and labels printed.", screen);
         Assert.Equal(3, Count(screen, "PRINTER: "));
 
@@ -123,10 +134,18 @@ public class JobTests
     [Fact]
     public void LoadDespatch_LinksThePallet_TakesItOffStock_AndMakesTheDespatchReady()
     {
-        using var session = Start();
+        Guid otherDespatch = Guid.NewGuid(), otherLine = Guid.NewGuid();
+        using var session = Start(data =>
+        {
+            data["Despatches"]!.AsArray().Add(Node(new { ID = otherDespatch, Number = "D201", CustomerName = "Fresh Foods",
+                RequiredDate = Today.AddDays(1), Status = StatusId("Despatch", "NEW") }));
+            data["DespatchDetails"]!.AsArray().Add(Node(new { ID = otherLine, DespatchID = otherDespatch, Product = Tomatoes, QuantityRequired = 30 }));
+        });
         Assert.Contains("1. D200 — Fresh Foods", session.Run("press Despatch"));
         session.Run("tap 1", "tap 1", "type txtPalletNumber=1001", "press Search", "press +");
-        Assert.Contains("Pallet 1001 loaded at position 2.", session.Run("press Load Pallet"));
+        string loaded = session.Run("press Load Pallet; press Load Pallet");
+        Assert.Equal(1, Count(loaded, "ALERT "));
+        Assert.Contains("Pallet 1001 loaded at position 2.", loaded);
 
         var pallet = Pallet.Load(1001);
         var link = Despatch_Pallet.Load(pallet);
@@ -134,5 +153,15 @@ public class JobTests
         Assert.Equal(StatusId("Pallet", "OFFSTOCK"), pallet.Status);
         Assert.Equal(40, Despatch_Detail.Load(DespatchLine).DespatchedQuantity);
         Assert.Equal(StatusId("Despatch", "READY"), Despatch.Load(DespatchId).Status);
+
+        // Loaded again onto the same line, the pallet counts once.
+        session.Run("type txtPalletNumber=1001", "press Search", "press Load Pallet", "yes");
+        Assert.Equal(40, Despatch_Detail.Load(DespatchLine).DespatchedQuantity);
+
+        // Moved to D201, whose line it overfills: D201 is ready, D200 short again.
+        session.Run("back", "back", "tap 1", "tap 1", "type txtPalletNumber=1001", "press Search", "press Load Pallet", "yes");
+        Assert.Equal((0m, 40m), (Despatch_Detail.Load(DespatchLine).DespatchedQuantity, Despatch_Detail.Load(otherLine).DespatchedQuantity));
+        Assert.Equal(StatusId("Despatch", "PROGRESS"), Despatch.Load(DespatchId).Status);
+        Assert.Equal(StatusId("Despatch", "READY"), Despatch.Load(otherDespatch).Status);
     }
 }
