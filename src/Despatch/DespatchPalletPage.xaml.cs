@@ -209,22 +209,9 @@ namespace SeldeZo.Pages.Despatch
                     if (!move) { SetBusy(false); return; }
 
                     // The old link is deleted before the new one is created, so the pallet ends up
-                    // on this despatch only, and its quantity comes off the old line; another despatch
-                    // left short is in progress again. Answering No keeps the old link and loads
-                    // nothing.
-                    await Task.Run(() =>
-                    {
-                        existingDespatchPallet.Delete();
-                        var oldLine = existingDespatchPallet.LineID == line.ID ? line : Despatch_Detail.Load(existingDespatchPallet.LineID);
-                        oldLine.DespatchedQuantity -= _pallet.CurrentQuantity;
-                        oldLine.Save();
-                        if (oldLine.DespatchID != despatch.ID && oldLine.DespatchedQuantity < oldLine.QuantityRequired)
-                        {
-                            var oldDespatch = Eldadex_Common_Portable.Despatch.Load(oldLine.DespatchID);
-                            oldDespatch.Status = Status.Load("PROGRESS", "Despatch").ID;
-                            oldDespatch.Save(AppState.CurrentUser.ID, true);
-                        }
-                    });
+                    // on this despatch only, and its quantity comes off the old line. Answering No
+                    // keeps the old link and loads nothing.
+                    await Task.Run(() => DespatchService.TakeOff(existingDespatchPallet, _pallet, line));
                 }
 
                 var offStockStatusId = await Task.Run(() => Status.Load("OFFSTOCK", "Pallet").ID);

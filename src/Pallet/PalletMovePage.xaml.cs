@@ -179,19 +179,7 @@ public partial class PalletMovePage : ContentPage
 			Despatch_Pallet despatchPallet = await Task.Run(() => Despatch_Pallet.Load(_pallet));
 			if (despatchPallet.ID != Guid.Empty)
 			{
-				await Task.Run(() =>
-				{
-					despatchPallet.Delete();
-					var line = Despatch_Detail.Load(despatchPallet.LineID);
-					line.DespatchedQuantity -= _pallet.CurrentQuantity;
-					line.Save();
-					if (line.DespatchedQuantity < line.QuantityRequired)
-					{
-						var despatch = Eldadex_Common_Portable.Despatch.Load(line.DespatchID);
-						despatch.Status = Status.Load("PROGRESS", "Despatch").ID;
-						despatch.Save(AppState.CurrentUser!.ID, true);
-					}
-				});
+				await Task.Run(() => DespatchService.TakeOff(despatchPallet, _pallet));
 				_pallet.Status = (await Task.Run(() => Status.Load("ONSTOCK", "PALLET").ID));
 				await Task.Run(() => _pallet.Log(AppState.CurrentUser!, "Pallet has been removed from despatch", "Un-Despatched"));
 			}
