@@ -242,9 +242,9 @@ namespace SeldeZo.Pages.Despatch
                     bool allComplete = true;
                     // Complete means every line's despatched quantity has reached its required
                     // quantity, so a line that is over-despatched counts as complete.
-                    foreach (var allines in Despatch_Detail.List(despatch.ID))
+                    foreach (var despatchLine in Despatch_Detail.List(despatch.ID))
                     {
-                        if (allines.QuantityRequired > allines.DespatchedQuantity)
+                        if (despatchLine.QuantityRequired > despatchLine.DespatchedQuantity)
                         {
                             allComplete = false;
                             break;
