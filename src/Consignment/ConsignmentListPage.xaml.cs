@@ -29,7 +29,7 @@ public partial class ConsignmentListPage : ContentPage
         {
             // The blocking status and list loads run off the UI thread, and the awaited result
             // comes back to it before the list is bound.
-            var consignments = await Task.Run(() =>
+            _consignments = await Task.Run(() =>
             {
                 var statusNew = Status.Load("NEW", "Consignment").ID;
                 var statusInProgress = Status.Load("PROGRESS", "Consignment").ID;
@@ -37,7 +37,6 @@ public partial class ConsignmentListPage : ContentPage
                 // days: today the 10th gives the 5th to the 15th.
                 return Eldadex_Common_Portable.Consignment.List($"{statusNew},{statusInProgress}", DateTime.Today.AddDays(-5), DateTime.Today.AddDays(5), null);
             });
-            _consignments = consignments;
 
             var items = _consignments
                 .OrderBy(c => c.ExpectedDate)

@@ -27,7 +27,7 @@ public partial class DespatchListPage : ContentPage
 		try
 		{
 			int daysAhead = AppState.DespatchDaysAhead;
-			var despatches = await Task.Run(() =>
+			_despatches = await Task.Run(() =>
 			{
 			    var newStatus = Eldadex_Common_Portable.Status.Load("NEW", "Despatch").ID;
 			    var progressStatus = Eldadex_Common_Portable.Status.Load("PROGRESS", "Despatch").ID;
@@ -40,10 +40,9 @@ public partial class DespatchListPage : ContentPage
 				return Eldadex_Common_Portable.Despatch.List(from, to, statusList);
 			});
 
-			_despatches = despatches;
 			var items = _despatches
 				.OrderBy(d => d.RequiredDate)
-				.Select(d => new Models.TwoLineItem(
+				.Select(d => new TwoLineItem(
 					d.ID,
 					$"{d.Number} — {d.CustomerName}",
 					$"{d.DepotName} | {d.RequiredDate:dd/MM/yyyy}"))
@@ -63,7 +62,7 @@ public partial class DespatchListPage : ContentPage
 
 	private async void Despatch_Tapped(object sender, TappedEventArgs e)
 	{
-	    if (sender is Frame frame && frame.BindingContext is Models.TwoLineItem selected)
+	    if (sender is Frame frame && frame.BindingContext is TwoLineItem selected)
         {
             SetBusy(true);
         	try

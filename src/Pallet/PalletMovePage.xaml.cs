@@ -180,7 +180,7 @@ public partial class PalletMovePage : ContentPage
 			if (despatchPallet.ID != Guid.Empty)
 			{
 				await Task.Run(() => DespatchService.TakeOff(despatchPallet, _pallet));
-				_pallet.Status = (await Task.Run(() => Status.Load("ONSTOCK", "PALLET").ID));
+				_pallet.Status = await Task.Run(() => Status.Load("ONSTOCK", "PALLET").ID);
 				await Task.Run(() => _pallet.Log(AppState.CurrentUser!, "Pallet has been removed from despatch", "Un-Despatched"));
 			}
 
