@@ -63,8 +63,8 @@ public partial class ConsignmentPalletAllocationPage : ContentPage
         lblAllocated.Text = total.ToString();
         // Green only on an exact match; over- and under-allocation both show red.
         lblAllocated.TextColor = total == AppState.PendingTrayTotal
-            ? Color.FromArgb("#4CAF50")
-            : Color.FromArgb("#F44336");
+            ? (Color)Application.Current!.Resources["EldadexGreen"]
+            : (Color)Application.Current!.Resources["EldadexRed"];
     }
 
     private async void btnSave_Clicked(object sender, EventArgs e)
